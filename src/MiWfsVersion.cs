@@ -1,0 +1,7 @@
+namespace TeltaTro.MelsaNex.MiWFS
+{
+    public enum MiWfsVersion
+    {
+        V11
+    }
+}
