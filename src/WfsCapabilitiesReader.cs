@@ -386,7 +386,7 @@ namespace TeltaTro.MelsaNex.MiWFS
         {
             get
             {
-                return _root.XPathSelectElements(Extensions.XPathWithNamespace(WfsNamespaceManager.NamespaceManager, "ows", "./OperationsMetadata/Operation[@name='GetFeature']/Parameter[@name='outputFormat']/Value"), WfsNamespaceManager.NamespaceManager);
+                return _root.XPathSelectElements(Extensions.XPathWithNamespace(WfsNamespaceManager.NamespaceManager, "ows", "./OperationsMetadata/Operation[@name='GetFeature']/Parameter[@name='outputFormat']//Value"), WfsNamespaceManager.NamespaceManager);
             }
         }
 
