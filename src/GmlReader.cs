@@ -195,13 +195,17 @@ namespace TeltaTro.MelsaNex.MiWFS
                     return new List<List<List<DPoint>>> { rings };
                 case GmlElements.Surface:
                     return element.Elements().Where(e => GmlElements.Patches == e.Name.LocalName).Elements().SelectMany(ReadPolygons).ToList();
-                default:
-                    // Box or Envelope: the rectangle of its two corners
+                case GmlElements.Box:
+                case GmlElements.Envelope:
+                    // the rectangle of its two corners
                     var corners = ReadPositions(element);
                     DPoint lower = corners[0];
                     DPoint upper = corners[1];
                     var ring = new List<DPoint> { lower, new DPoint(upper.X, lower.Y), upper, new DPoint(lower.X, upper.Y), lower };
                     return new List<List<List<DPoint>>> { new List<List<DPoint>> { ring } };
+                default:
+                    XmlUtils.ThrowUnsupportedXmlException(_reader, "surface", element.Name.LocalName);
+                    return null;
             }
         }
 

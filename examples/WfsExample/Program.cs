@@ -125,13 +125,13 @@ namespace TeltaTro.MelsaNex.WfsExample
                 new WfsCommunicate(url, _hwndOwner, _timeout, _timeout, _tokenUrl, _username, _password).Get(responseFile);
             }
 
-            var features = new WfsReader().ReadGetFeature(responseFile, typeName, columns, typeNamespace, null, version);
+            var features = (IDynamicFeatureCollection)new WfsReader().ReadGetFeature(responseFile, typeName, columns, typeNamespace, null, version);
             File.Delete(responseFile);
-            int count = (null == features) ? 0 : ((IDynamicFeatureCollection)features).Count;
+            int count = (null == features) ? 0 : features.Count;
             Console.WriteLine(count + " features of " + typeName);
             for (int i = 0; i < count; i++)
             {
-                var feature = ((IDynamicFeatureCollection)features)[i];
+                var feature = features[i];
                 var values = Enumerable.Range(0, columns.Count).Select(c => columns[c].Alias + "=" + Describe((IAttributeValue)feature.Attributes[c]));
                 Console.WriteLine("  " + string.Join("; ", values));
             }
