@@ -14,18 +14,18 @@ namespace TeltaTro.MelsaNex.MiWFS
     /// </summary>
     public class GmlReader : IGmlFeatureCollectionFactory
     {
-        private static readonly HashSet<String> _featureMemberElements = new HashSet<String>
+        private static readonly String[] _featureMemberElements =
         {
             GmlElements.FeatureMember, GmlElements.FeatureMembers, GmlElements.Member
         };
 
-        private static readonly HashSet<String> _geometryMemberElements = new HashSet<String>
+        private static readonly String[] _geometryMemberElements =
         {
             GmlElements.PointMember, GmlElements.PointMembers, GmlElements.LineStringMember, GmlElements.CurveMember, GmlElements.CurveMembers,
             GmlElements.PolygonMember, GmlElements.SurfaceMember, GmlElements.SurfaceMembers, GmlElements.GeometryMember, GmlElements.GeometryMembers
         };
 
-        private static readonly HashSet<String> _ringElements = new HashSet<String>
+        private static readonly String[] _ringElements =
         {
             GmlElements.Exterior, GmlElements.OuterBoundaryIs, GmlElements.Interior, GmlElements.InnerBoundaryIs
         };
@@ -162,7 +162,7 @@ namespace TeltaTro.MelsaNex.MiWFS
         // the geometries in the member elements of a multi geometry
         private IEnumerable<FeatureGeometry> ReadMembers(XElement element, CoordSys coordSys)
         {
-            return element.Elements().Where(e => _geometryMemberElements.Contains(e.Name.LocalName)).Elements().Select(member => ReadGeometry(member, coordSys));
+            return ElementsIn(element, _geometryMemberElements).Select(member => ReadGeometry(member, coordSys));
         }
 
         private List<DPoint> ReadCurve(XElement element)
@@ -174,10 +174,10 @@ namespace TeltaTro.MelsaNex.MiWFS
                 case GmlElements.LinearRing:
                     return ReadPositions(element);
                 case GmlElements.Curve:
-                    return element.Elements().Where(e => GmlElements.Segments == e.Name.LocalName).Elements().SelectMany(ReadCurve).ToList();
+                    return ElementsIn(element, GmlElements.Segments).SelectMany(ReadCurve).ToList();
                 case GmlElements.CompositeCurve:
                 case GmlElements.Ring:
-                    return element.Elements().Where(e => GmlElements.CurveMember == e.Name.LocalName).Elements().SelectMany(ReadCurve).ToList();
+                    return ElementsIn(element, GmlElements.CurveMember).SelectMany(ReadCurve).ToList();
                 default:
                     XmlUtils.ThrowUnsupportedXmlException(_reader, "curve", element.Name.LocalName);
                     return null;
@@ -191,10 +191,10 @@ namespace TeltaTro.MelsaNex.MiWFS
                 case GmlElements.Polygon:
                 case GmlElements.PolygonPatch:
                     // the exterior comes first
-                    var rings = element.Elements().Where(e => _ringElements.Contains(e.Name.LocalName)).Elements().Select(ReadCurve).ToList();
+                    var rings = ElementsIn(element, _ringElements).Select(ReadCurve).ToList();
                     return new List<List<List<DPoint>>> { rings };
                 case GmlElements.Surface:
-                    return element.Elements().Where(e => GmlElements.Patches == e.Name.LocalName).Elements().SelectMany(ReadPolygons).ToList();
+                    return ElementsIn(element, GmlElements.Patches).SelectMany(ReadPolygons).ToList();
                 case GmlElements.Box:
                 case GmlElements.Envelope:
                     // the rectangle of its two corners
@@ -207,6 +207,12 @@ namespace TeltaTro.MelsaNex.MiWFS
                     XmlUtils.ThrowUnsupportedXmlException(_reader, "surface", element.Name.LocalName);
                     return null;
             }
+        }
+
+        // the elements inside those children of element whose local name is one of names
+        private static IEnumerable<XElement> ElementsIn(XElement element, params String[] names)
+        {
+            return element.Elements().Where(e => names.Contains(e.Name.LocalName)).Elements();
         }
 
         // the positions given by the pos, posList, lowerCorner, upperCorner, coordinates or coord elements of a geometry
