@@ -41,6 +41,8 @@ namespace TeltaTro.MelsaNex.MiWFS
             if (tr.IsEmptyElement)
             {
                 tr.Skip();
+                fileStream.Close();
+                tr.Close();
             }
             else
             {

@@ -98,7 +98,7 @@ namespace TeltaTro.MelsaNex.MiWFS
         {
             try
             {
-                url = Uri.EscapeUriString(url);
+                url = new Uri(url).AbsoluteUri;
                 string query = new Uri(url).Query;
                 if (string.IsNullOrEmpty(query))
                 {

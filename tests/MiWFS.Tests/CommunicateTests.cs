@@ -69,14 +69,14 @@ namespace TeltaTro.MelsaNex.MiWFS.Tests
         {
             using (var server = new TestServer((request, body) => (200, "<WFS_Capabilities/>")))
             {
-                var request = new WfsGetCapabilitiesRequest(server.Url + "wfs?map=x&REQUEST=GetMap&version=1.3.0", _hwndOwner, new Version(2, 0, 0), 5000, 5000, null, null, null);
+                var request = new WfsGetCapabilitiesRequest(server.Url + "wfs?map=a%20b&REQUEST=GetMap&version=1.3.0", _hwndOwner, new Version(2, 0, 0), 5000, 5000, null, null, null);
                 string responseFile = Path.GetTempFileName();
                 request.WfsCommunicate.Get(responseFile);
 
                 Assert.Equal("<WFS_Capabilities/>", File.ReadAllText(responseFile));
                 var (method, pathAndQuery, _, _, _) = Assert.Single(server.Requests);
                 Assert.Equal("GET", method);
-                Assert.Equal("/wfs?map=x&SERVICE=WFS&REQUEST=GetCapabilities&VERSION=2.0.0", pathAndQuery);
+                Assert.Equal("/wfs?map=a+b&SERVICE=WFS&REQUEST=GetCapabilities&VERSION=2.0.0", pathAndQuery);
             }
         }
 
@@ -125,17 +125,18 @@ namespace TeltaTro.MelsaNex.MiWFS.Tests
         }
 
         [Fact]
-        public void TokenSignInAuthorizesRequestsAndIsCachedPerHost()
+        public void TokenSignInAuthorizesRequestsAndIsCachedPerHostAndUser()
         {
             using (var server = new TestServer((request, body) =>
             {
                 if ("/token" == request.Url.AbsolutePath)
                 {
                     var form = HttpUtility.ParseQueryString(body);
-                    bool signedIn = "password" == form["grant_type"] && "anna" == form["username"] && "secret" == form["password"];
-                    return signedIn ? (200, "{\"access_token\":\"t1\"}") : (401, "");
+                    var user = (form["username"], form["password"]);
+                    bool signedIn = "password" == form["grant_type"] && (("anna", "secret") == user || ("bert", "pass") == user);
+                    return signedIn ? (200, "{\"access_token\":\"t-" + form["username"] + "\"}") : (401, "");
                 }
-                return ("Bearer t1" == request.Headers["Authorization"]) ? (200, "<FeatureCollection/>") : (401, "");
+                return (true == request.Headers["Authorization"]?.StartsWith("Bearer t-")) ? (200, "<FeatureCollection/>") : (401, "");
             }))
             {
                 string tokenUrl = server.Url + "token";
@@ -145,8 +146,10 @@ namespace TeltaTro.MelsaNex.MiWFS.Tests
                 new WfsCommunicate(server.Url + "wfs", _hwndOwner, 5000, 5000, tokenUrl, "anna", "secret").Get(Path.GetTempFileName());
                 new WfsCommunicate(server.Url + "wfs", _hwndOwner, 5000, 5000, tokenUrl, "anna", "secret").Get(Path.GetTempFileName());
 
-                Assert.Equal(new[] { "/token", "/token", "/wfs", "/wfs" }, server.Requests.ConvertAll(r => r.PathAndQuery));
-                Assert.Equal("Bearer t1", server.Requests[3].Authorization);
+                new WfsCommunicate(server.Url + "wfs", _hwndOwner, 5000, 5000, tokenUrl, "bert", "pass").Get(Path.GetTempFileName());
+
+                Assert.Equal(new[] { "/token", "/token", "/wfs", "/wfs", "/token", "/wfs" }, server.Requests.ConvertAll(r => r.PathAndQuery));
+                Assert.Equal(("Bearer t-anna", "Bearer t-bert"), (server.Requests[3].Authorization, server.Requests[5].Authorization));
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Xml;
 using TeltaTro.MelsaNex.MiGeometry;
 using TeltaTro.MelsaNex.MiWFS;
@@ -100,6 +101,14 @@ namespace TeltaTro.MelsaNex.MiWFS.Tests
             Assert.Equal(new[] { new DPoint(0, 0), new DPoint(4.5, 0), new DPoint(4.5, 4), new DPoint(0, 0) }, polygon[0]);
             Assert.Equal(new DPoint(2, 1), polygon[1][1]);
             Assert.Equal(new[] { new DPoint(1, 2), new DPoint(3, 2), new DPoint(3, 4), new DPoint(1, 4), new DPoint(1, 2) }, ((MultiPolygon)Geometry(features, 1)).Polygons[0][0]);
+        }
+
+        [Fact]
+        public void EmptyFeatureCollectionGivesNullAndClosesTheFile()
+        {
+            string fileName = CapabilitiesTests.WriteFile("<wfs:FeatureCollection " + Namespaces + "/>");
+            Assert.Null(new WfsReader().ReadGetFeature(fileName, "ms:towns", _columns, MsUri, null, new Version(1, 1, 0)));
+            File.Open(fileName, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Theory]

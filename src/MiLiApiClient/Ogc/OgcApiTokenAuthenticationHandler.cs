@@ -8,11 +8,11 @@ namespace TeltaTro.MelsaNex.MiLiApiClient.Ogc
 {
     /// <summary>
     /// Signs in with a user name and password at a token service and sends the access token as a bearer token.
-    /// Tokens are cached per service host.
+    /// Tokens are cached per service host, token service and credentials.
     /// </summary>
     public class OgcApiTokenAuthenticationHandler : IAuthenticationHandler
     {
-        private static readonly ConcurrentDictionary<string, string> _tokens = new ConcurrentDictionary<string, string>();
+        private static readonly ConcurrentDictionary<(string Host, string TokenUri, string Username, string Password), string> _tokens = new ConcurrentDictionary<(string, string, string, string), string>();
 
         private readonly string _tokenUri;
         private readonly string _username;
@@ -27,16 +27,22 @@ namespace TeltaTro.MelsaNex.MiLiApiClient.Ogc
 
         public void AuthorizeRequest(HttpWebRequest request)
         {
-            string token = _tokens.GetOrAdd(request.RequestUri.Authority, host => RequestToken());
+            string token = _tokens.GetOrAdd((request.RequestUri.Authority, _tokenUri, _username, _password), key => RequestToken());
             request.Headers[HttpRequestHeader.Authorization] = "Bearer " + token;
         }
 
         /// <summary>
-        /// Drops the cached token of a host, so that its next request signs in again.
+        /// Drops the cached tokens of a host, so that its next request signs in again.
         /// </summary>
         public static void ClearCachedCredentials(Uri hostUri)
         {
-            _tokens.TryRemove(hostUri.Authority, out _);
+            foreach (var key in _tokens.Keys)
+            {
+                if (key.Host == hostUri.Authority)
+                {
+                    _tokens.TryRemove(key, out _);
+                }
+            }
         }
 
         private string RequestToken()
