@@ -361,7 +361,7 @@ namespace TeltaTro.MelsaNex.MiWFS
             get
             {
                 // always supported in 1.1.0
-                if (Version.Equals(new Version(1, 1, 0)))
+                if (Version.Equals(_v110))
                 {
                     return true;
                 }
@@ -374,7 +374,7 @@ namespace TeltaTro.MelsaNex.MiWFS
             get
             {
                 // always supported in 2.0.0
-                if (Version.Equals(new Version(2, 0, 0)))
+                if (Version.Equals(_v200))
                 {
                     return true;
                 }
