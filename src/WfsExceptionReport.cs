@@ -86,8 +86,7 @@ namespace TeltaTro.MelsaNex.MiWFS
 
         private string GetElement(string prefix, string path)
         {
-            XElement xElement = _root.XPathSelectElement(_namespaceManager.NamespaceManager.XPathWithNamespace(prefix, path), _namespaceManager.NamespaceManager);
-            return xElement?.Value ?? string.Empty;
+            return _root.XPathSelectElement(_namespaceManager.NamespaceManager.XPathWithNamespace(prefix, path), _namespaceManager.NamespaceManager)?.Value ?? string.Empty;
         }
     }
 }
