@@ -16,7 +16,7 @@ namespace TeltaTro.MelsaNex.MiWFS
         {
             WfsNamespaces ns = new WfsNamespaces(version);
             IFeatureCollection fcol = null;
-            System.IO.Stream fileStream = System.IO.File.OpenRead(gmlFileName);
+            Stream fileStream = File.OpenRead(gmlFileName);
 
             XmlReader tr = new XmlTextReader(fileStream) { XmlResolver = null };
             tr.MoveToContent();
